@@ -215,7 +215,7 @@ namespace BluetoothLib
 
 namespace BluetoothLib
 {
-	public class BluetoothWrapper
+	public partial class BluetoothWrapper
 	{
 		public BluetoothWrapper()
 		{

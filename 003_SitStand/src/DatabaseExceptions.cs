@@ -23,4 +23,11 @@ namespace SitStand
 		{
 		}
 	}
+
+	public class ModelVersionException : DatabaseException
+	{
+		public ModelVersionException(string msg) : base(msg)
+		{
+		}
+	}
 }

@@ -67,4 +67,44 @@ namespace SitStand.Annotations
 		/// </summary>
 		WithMembers = Itself | Members
 	}
+
+	/// <summary>
+	///     The marked symbol is used implicitly (by reflection or by an outside library).
+	/// </summary>
+	[AttributeUsage(AttributeTargets.All, AllowMultiple = false, Inherited = true)]
+	public sealed class UsedImplicitlyAttribute : Attribute
+	{
+	}
+
+	/// <summary>
+	///     Symbols marked with the marked attribute are used implicitly.
+	/// </summary>
+	[AttributeUsage(AttributeTargets.Class | AttributeTargets.GenericParameter, AllowMultiple = false, Inherited = true)]
+	public sealed class MeansImplicitUseAttribute : Attribute
+	{
+	}
+
+	/// <summary>
+	///     The marked parameter or member is a path to a file or folder.
+	/// </summary>
+	[AttributeUsage(AttributeTargets.Parameter | AttributeTargets.Method)]
+	public class PathReferenceAttribute : Attribute
+	{
+	}
+
+	/// <summary>
+	///     The value of the marked element can never be null.
+	/// </summary>
+	[AttributeUsage(AttributeTargets.Method | AttributeTargets.Parameter | AttributeTargets.Property | AttributeTargets.Delegate | AttributeTargets.Field, AllowMultiple = false, Inherited = true)]
+	public sealed class NotNullAttribute : Attribute
+	{
+	}
+
+	/// <summary>
+	///     The method raises PropertyChanged for the property named in its string parameter.
+	/// </summary>
+	[AttributeUsage(AttributeTargets.Method)]
+	public sealed class NotifyPropertyChangedInvocatorAttribute : Attribute
+	{
+	}
 }

@@ -1,0 +1,11 @@
+using System;
+
+namespace SitStand
+{
+    public class ConnectionException : Exception
+    {
+        public ConnectionException(string msg) : base(msg)
+        {
+        }
+    }
+}
