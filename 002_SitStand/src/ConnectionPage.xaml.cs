@@ -1,10 +1,8 @@
-using SitStand.Devices.BLE;
 using SitStand.ViewModels;
 using System;
 using System.Diagnostics;
 using System.Windows;
 using System.Windows.Controls;
-using WindowsDevicePlugin;
 
 namespace SitStand
 {

@@ -29,12 +29,12 @@ namespace SitStand
         {
         }
 
-        public SetupPage(SettingsManager settingsManager, IScheduleManager scheduleManager, ITableManager tableManager)
+        public SetupPage(SettingsManager settingsManager, IScheduleManager scheduleManager, ITableManager tableManager, SetupPageViewModel setupPageViewModel = null)
         {
             if (settingsManager == null) throw new ArgumentNullException("settingsManager");
             _settingsManager = settingsManager;
 
-            _setupPageViewModel = new SetupPageViewModel(settingsManager, tableManager);
+            _setupPageViewModel = setupPageViewModel ?? new SetupPageViewModel(settingsManager, tableManager);
             _setupPageDetails = new SetupPageDetails(_setupPageViewModel);
             DataContext = _setupPageViewModel;
 
@@ -42,7 +42,7 @@ namespace SitStand
 
             Frame.Content = _setupPageDetails;
 
-            if (_settingsManager.ActivityMode == ActivityMode.Ergonomy)
+            if (_settingsManager.ActivityMode == ActivityMode.Time)
             {
                 SetTimeMode();
             }
@@ -183,7 +183,7 @@ namespace SitStand
 
         private void SetTimeMode()
         {
-            _setupPageViewModel.ActivityMode = ActivityMode.Ergonomy;
+            _setupPageViewModel.ActivityMode = ActivityMode.Time;
 
             TimeButton.Content = Resource.Time;
             TimeButton.Foreground = (System.Windows.Media.Brush)FindResource("ButtonTextHover");

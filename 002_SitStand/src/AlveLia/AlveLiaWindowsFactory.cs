@@ -21,7 +21,20 @@ namespace SitStand.AlveLia
 
         public Window CreateSetupWindow()
         {
-            return new SetupWindow();
+            var manager = ApplicationManager.Instance;
+            var viewModel = new AlveliaSetupPageViewModel(manager.SettingsManager, manager.TableManager);
+            return new SetupWindow {Frame = {Content = new SetupPage(manager.SettingsManager, manager.ScheduleManager, manager.TableManager, viewModel)}};
+        }
+
+        public Window CreateConnectionWindow()
+        {
+            return new ConnectionWindow();
+        }
+
+        public Window CreateTermsAndConditionWindow(ISettingsManager settingsManager)
+        {
+            var newWindow = new TermsAndConditionWindow {Frame = {Content = new TermsAndConditionsPage(settingsManager)}};
+            return newWindow;
         }
 
         public Window CreateHistoryWindow(IDataManager dataManager,ISettingsManager settingsManager)

@@ -7,7 +7,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using SitStand.ViewModels;
-using SitStand.Devices.BLE;
 
 namespace SitStand.Pages
 {

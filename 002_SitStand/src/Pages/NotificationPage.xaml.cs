@@ -7,7 +7,6 @@ using SitStand.ViewModels;
 using System.Windows.Controls.Primitives;
 using System.Collections.Generic;
 using System.Windows.Threading;
-using SitStand.Devices.BLE;
 
 namespace SitStand.Pages
 {

@@ -21,7 +21,7 @@ namespace SitStand.AlveLia.ViewModels
         {
             get
             {
-                if (ActivityMode == ActivityMode.CalorieTracking)
+                if (ActivityMode == ActivityMode.Time)
                 {
                     return string.Format(Resource.SliderTextCalories,
                         Math.Round(CaloriesCalculator.GetCalories(
