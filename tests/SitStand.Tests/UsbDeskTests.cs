@@ -33,10 +33,9 @@ namespace SitStand.Tests
                 program.Table.MoveUp();
                 TestFolder.WaitFor(() => program.Table.ActuatorPosition > 220, "the desk moving up");
                 program.Table.MoveStop();
-                Thread.Sleep(100);
-                int stopped = program.Table.ActuatorPosition;
+                uint stopped = program.Table.Connection2Lin.ReadStatus() & 0xFFFF;
                 Thread.Sleep(200);
-                Assert.Equal(stopped, program.Table.ActuatorPosition);
+                Assert.Equal(stopped, program.Table.Connection2Lin.ReadStatus() & 0xFFFF);
 
                 program.MoveTo(150);
                 Thread.Sleep(200);
