@@ -40,6 +40,28 @@ internal struct _BTH_LE_GATT_CHARACTERISTIC
 	[FieldOffset(35)] public byte HasExtendedProperties;
 }
 
+[StructLayout(LayoutKind.Explicit, Size = 32)]
+internal struct _BTH_LE_GATT_DESCRIPTOR
+{
+	[FieldOffset(0)] public ushort ServiceHandle;
+	[FieldOffset(2)] public ushort CharacteristicHandle;
+	[FieldOffset(4)] public int DescriptorType;
+	[FieldOffset(8)] public _BTH_LE_UUID DescriptorUuid;
+	[FieldOffset(28)] public ushort AttributeHandle;
+}
+
+// Of the union at 24, only ClientCharacteristicConfiguration's two BOOLEANs are laid out here.
+[StructLayout(LayoutKind.Explicit, Size = 80)]
+internal struct _BTH_LE_GATT_DESCRIPTOR_VALUE
+{
+	[FieldOffset(0)] public int DescriptorType;
+	[FieldOffset(4)] public _BTH_LE_UUID DescriptorUuid;
+	[FieldOffset(24)] public byte IsSubscribeToNotification;
+	[FieldOffset(25)] public byte IsSubscribeToIndication;
+	[FieldOffset(72)] public uint DataSize;
+	[FieldOffset(76)] public byte Data;
+}
+
 [StructLayout(LayoutKind.Sequential)]
 internal struct _BTH_LE_GATT_CHARACTERISTIC_VALUE
 {
@@ -52,6 +74,8 @@ internal static unsafe class Module1
 	internal const uint DIGCF_PRESENT = 0x2;
 	internal const uint DIGCF_DEVICEINTERFACE = 0x10;
 	internal const uint SPDRP_FRIENDLYNAME = 0x0C;
+	internal const uint BLUETOOTH_GATT_FLAG_FORCE_READ_FROM_DEVICE = 0x4;
+	internal const int ClientCharacteristicConfiguration = 2;
 
 	[StructLayout(LayoutKind.Sequential)]
 	internal struct SP_DEVICE_INTERFACE_DATA
@@ -108,6 +132,12 @@ internal static unsafe class Module1
 
 	[DllImport("BluetoothApis.dll")]
 	internal static extern int BluetoothGATTGetCharacteristicValue(IntPtr device, _BTH_LE_GATT_CHARACTERISTIC* characteristic, uint characteristicValueDataSize, _BTH_LE_GATT_CHARACTERISTIC_VALUE* characteristicValue, out ushort characteristicValueSizeRequired, uint flags);
+
+	[DllImport("BluetoothApis.dll")]
+	internal static extern int BluetoothGATTGetDescriptors(IntPtr device, _BTH_LE_GATT_CHARACTERISTIC* characteristic, ushort descriptorsBufferCount, _BTH_LE_GATT_DESCRIPTOR* descriptorsBuffer, out ushort descriptorsBufferActual, uint flags);
+
+	[DllImport("BluetoothApis.dll")]
+	internal static extern int BluetoothGATTSetDescriptorValue(IntPtr device, _BTH_LE_GATT_DESCRIPTOR* descriptor, _BTH_LE_GATT_DESCRIPTOR_VALUE* descriptorValue, uint flags);
 
 	[DllImport("BluetoothApis.dll")]
 	internal static extern int BluetoothGATTRegisterEvent(IntPtr service, int eventType, void* eventParameterIn, GattEventCallback callback, IntPtr callbackContext, out IntPtr eventHandle, uint flags);
@@ -411,7 +441,7 @@ namespace BluetoothLib
 			try
 			{
 				ushort required;
-				Module1.BluetoothGATTGetCharacteristicValue(hBle, characteristic, 0, null, out required, 0);
+				Module1.BluetoothGATTGetCharacteristicValue(hBle, characteristic, 0, null, out required, Module1.BLUETOOTH_GATT_FLAG_FORCE_READ_FROM_DEVICE);
 				if (required == 0)
 				{
 					return null;
@@ -420,7 +450,7 @@ namespace BluetoothLib
 				var value = (_BTH_LE_GATT_CHARACTERISTIC_VALUE*)Module1.malloc(required);
 				try
 				{
-					if (Module1.BluetoothGATTGetCharacteristicValue(hBle, characteristic, required, value, out required, 0) < 0)
+					if (Module1.BluetoothGATTGetCharacteristicValue(hBle, characteristic, required, value, out required, Module1.BLUETOOTH_GATT_FLAG_FORCE_READ_FROM_DEVICE) < 0)
 					{
 						return null;
 					}
@@ -439,8 +469,31 @@ namespace BluetoothLib
 
 		public unsafe object RegisterGATTCharacteristicValueChangedCallback(IntPtr hBle, GattCharacteristic gattCharacteristic, GattCharacteristicValueChanged callback)
 		{
-			// BLUETOOTH_GATT_VALUE_CHANGED_EVENT_REGISTRATION: a USHORT count, then the characteristics from offset 4.
 			_BTH_LE_GATT_CHARACTERISTIC* characteristic = Module1.nt(gattCharacteristic);
+
+			// Windows sends value-changed events only once the characteristic's Client Characteristic
+			// Configuration descriptor subscribes to notifications (or, failing those, indications).
+			ushort descriptorCount;
+			Module1.BluetoothGATTGetDescriptors(hBle, characteristic, 0, null, out descriptorCount, 0);
+			var descriptors = new _BTH_LE_GATT_DESCRIPTOR[descriptorCount];
+			fixed (_BTH_LE_GATT_DESCRIPTOR* descriptor = descriptors)
+			{
+				if (descriptorCount > 0 && Module1.BluetoothGATTGetDescriptors(hBle, characteristic, descriptorCount, descriptor, out descriptorCount, 0) >= 0)
+				{
+					for (int i = 0; i < descriptorCount; i++)
+					{
+						if (descriptor[i].DescriptorType == Module1.ClientCharacteristicConfiguration)
+						{
+							var subscription = new _BTH_LE_GATT_DESCRIPTOR_VALUE { DescriptorType = Module1.ClientCharacteristicConfiguration };
+							subscription.IsSubscribeToNotification = (byte)(gattCharacteristic.IsNotifiable ? 1 : 0);
+							subscription.IsSubscribeToIndication = (byte)(!gattCharacteristic.IsNotifiable && gattCharacteristic.IsIndicatable ? 1 : 0);
+							Module1.BluetoothGATTSetDescriptorValue(hBle, descriptor + i, &subscription, 0);
+						}
+					}
+				}
+			}
+
+			// BLUETOOTH_GATT_VALUE_CHANGED_EVENT_REGISTRATION: a USHORT count, then the characteristics from offset 4.
 			byte* registration = (byte*)Module1.malloc((uint)(4 + sizeof(_BTH_LE_GATT_CHARACTERISTIC)));
 			*(ushort*)registration = 1;
 			*(_BTH_LE_GATT_CHARACTERISTIC*)(registration + 4) = *characteristic;
