@@ -21,6 +21,7 @@ namespace SitStand
             DataContext = viewModel;
 
             InitializeComponent();
+            GoalSlider_OnValueChanged(GoalSlider, null);
         }
 
         private void GoalSlider_OnValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
