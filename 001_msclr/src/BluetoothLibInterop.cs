@@ -260,8 +260,8 @@ namespace BluetoothLib
 			CallbackEntry entry = callback as CallbackEntry;
 			if (entry != null)
 			{
-				entry.handle.Free();
 				Module1.BluetoothGATTUnregisterEvent(entry.hEvent.ToPointer(), 0u);
+				entry.handle.Free();
 			}
 		}
 	}
