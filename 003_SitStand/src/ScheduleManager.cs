@@ -241,8 +241,11 @@ namespace SitStand
                     else
                     {
                         _snoozing = false;
-                        double numberOfMinutes = latestActivity.ActivityCategory == ActivityCategory.Sitting ? _standingMinPerSession : _sittingMinPerSession;
-                        _lengthForNextMessage = new TimeSpan(0, (int)Math.Round(numberOfMinutes - currentSessionElapsed.TotalMinutes), 0);
+                        double numberOfMinutes = latestActivity.ActivityCategory == ActivityCategory.Sitting ? _sittingMinPerSession : _standingMinPerSession;
+                        if (!_skipNextMessage)
+                        {
+                            _lengthForNextMessage = new TimeSpan(0, (int)Math.Round(numberOfMinutes - currentSessionElapsed.TotalMinutes), 0);
+                        }
                     }
             }
         }

@@ -105,6 +105,14 @@ namespace SitStand.Tests
                 program.Schedule.SkipNextMessage();
                 Assert.Equal(2, sitFor(100));  // skipped: the next comes a full hour on
                 Assert.Equal(3, sitFor(117));
+
+                // A skip taken early in a session still holds after updates that come before its limit.
+                start = start.AddMinutes(120);
+                sitting = program.Data.CreateActivity(ActivityCategory.Sitting, start, start.AddMinutes(10), 80, 0);
+                program.Schedule.SkipNextMessage();
+                Assert.Equal(3, sitFor(20));
+                Assert.Equal(3, sitFor(45));
+                Assert.Equal(4, sitFor(71));
             }
         }
     }
