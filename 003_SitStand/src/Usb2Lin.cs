@@ -141,8 +141,8 @@ namespace SitStand
         /// </summary>
         public uint ReadStatus(bool useDelay = false)
         {
-            // GetFeature returns its 64-byte buffer even after a failed read, and that buffer is
-            // then cached and decoded like any other.
+            // GetFeature returns null after a failed read, which gives 0 and leaves the cached
+            // report as it was.
             var status = GetFeature(currentDevice);
             if (status == null) return 0;
             lastStatus = status;
@@ -178,8 +178,7 @@ namespace SitStand
 
         /// <summary>
         /// Reads the feature report with ID 0x04, which must sit in byte 0 before the call. Every
-        /// failure, including a false return, is logged and the buffer is still returned, so this
-        /// never yields null.
+        /// failure, including a false return, is logged and null is returned.
         /// </summary>
         private static byte[] GetFeature(SafeHandle handle)
         {
@@ -198,7 +197,7 @@ namespace SitStand
             catch (Exception e)
             {
                 _logger.Error(typeof(Usb2Lin), "GetFeature error", e);
-                return buffer;
+                return null;
             }
         }
 

@@ -83,6 +83,11 @@ namespace SitStand.Tests
             Assert.True(handler.HandleErrorCode(report));
             Assert.StartsWith("E14", handler.GetErrorCodeInStringForIndex(1));
 
+            // A failed status read is no report: the errors stay shown.
+            table.Initialize();
+            table.Connection2Lin.PollError();
+            Assert.True(handler.ErrorsArePresent);
+
             Assert.True(handler.HandleErrorCode(new byte[64]));
             Assert.False(handler.ErrorsArePresent);
             Assert.Equal("", handler.ErrorCode);
