@@ -53,6 +53,7 @@ namespace SitStand
             catch (Exception e)
             {
                 Logger.Error(typeof(BTEndpoint), "Failed to Open", e);
+                Close();
             }
             catch
             {

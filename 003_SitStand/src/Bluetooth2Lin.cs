@@ -19,7 +19,8 @@ namespace SitStand
 
         private readonly BluetoothWrapper wrapper = new BluetoothWrapper();
 
-        private readonly BTEndpoint controlEndpoint = new BTEndpoint(new Guid("{99fa0001-338a-1024-8a49-009c0215f78a}"), 0x03);
+        private static readonly Guid ControlServiceId = new Guid("{99fa0001-338a-1024-8a49-009c0215f78a}");
+        private readonly BTEndpoint controlEndpoint = new BTEndpoint(ControlServiceId, 0x03);
         private readonly BTEndpoint outputEndpoint = new BTEndpoint(new Guid("{99fa0020-338a-1024-8a49-009c0215f78a}"), 0x21);
         private readonly BTEndpoint inputEndpoint = new BTEndpoint(new Guid("{99fa0030-338a-1024-8a49-009c0215f78a}"), 0x31);
 
@@ -72,10 +73,19 @@ namespace SitStand
             {
                 try
                 {
-                    // Try to open the endpoint
-                    controlEndpoint.Open(wrapper, device.adress);
+                    // Try to open the control service on an endpoint of its own, so the connected
+                    // desk's endpoint stays as it is
+                    using (var endpoint = new BTEndpoint(ControlServiceId, 0x03) { Logger = _logger })
+                    {
+                        endpoint.Open(wrapper, device.adress);
 
-                    // If no exception; add device
+                        // Open logs a failure instead of throwing; add the device only if it opened
+                        if (!endpoint.IsOpen())
+                        {
+                            continue;
+                        }
+                    }
+
                     list.Add(new DeviceDesc
                     {
                         name = device.name,
