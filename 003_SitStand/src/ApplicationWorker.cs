@@ -6,7 +6,7 @@
  * UpdateDataModel, a three-state machine that creates and extends activities through the data
  * manager. Both threads and the power-mode handler share _tables and _internalState under
  * _lockObject, the suspended flag pauses both loops while the system sleeps, and Dispose ends the
- * loops.
+ * loops and disposes the connected tables.
  */
 using Microsoft.Win32;
 using System;
@@ -29,7 +29,7 @@ namespace SitStand
         public event TableConnectedDelegate TableConnected;
         /// <summary>
         /// Raised once for each table taken out of _tables: after it has been disposed on the
-        /// connection-pass paths, and before disposal on the suspend path.
+        /// connection-pass and Dispose paths, and before disposal on the suspend path.
         /// </summary>
         public event TableRemovedDelegate TableRemoved;
 
@@ -376,8 +376,8 @@ namespace SitStand
         /// </summary>
         private void RemoveAllConnectedTables()
         {
-            // Used when no USB device is present and no Bluetooth device is configured, and when
-            // the known Bluetooth table reports status 0.
+            // Used when no USB device is present and no Bluetooth device is configured, when
+            // the known Bluetooth table reports status 0, and by Dispose.
             _tables.ForEach(tbl =>
             {
                 tbl.Dispose();
@@ -456,6 +456,8 @@ namespace SitStand
                             // device replaces whatever was connected before.
                             return table;
                         }
+
+                        table.Dispose();
                     }
                 }
             }
@@ -491,7 +493,8 @@ namespace SitStand
                             // This two-second wait runs on the connection thread while the caller
                             // holds _lockObject, so a data pass also waits for it.
                             Thread.Sleep(new TimeSpan(0, 0, 0, 2)); //It takes some time before all bonded apis are available.
-                            // A status of 0 counts as not opened, and no table is added.
+                            // A status of 0 counts as not opened: no table is added, and this one
+                            // is disposed.
                             uint status = table.Connection2Lin.ReadStatus(true);
                             if (status != 0)
                                 tableOpened = true;
@@ -514,6 +517,8 @@ namespace SitStand
                             OnTableConnected(table);
                             return table;
                         }
+
+                        table.Dispose();
                     }
                     else
                     {
@@ -781,11 +786,21 @@ namespace SitStand
         {
             if (_disposed == false)
             {
-                // Clearing _running ends both loops after their current pass. Join blocks until
-                // the connection loop finishes its pass and sleep, which may include the
-                // two-second Bluetooth wait. The data thread is not waited for.
+                // Clearing _running ends both loops after their current pass. Join, where Run
+                // started the loop, blocks until the connection loop finishes its pass and sleep,
+                // which may include the two-second Bluetooth wait. The data thread is not waited
+                // for. The connected tables are then disposed and reported removed.
                 _running = false;
-                _connectionThread.Join();
+                Microsoft.Win32.SystemEvents.PowerModeChanged -= SystemEvents_PowerModeChanged;
+                if (_connectionThread.IsAlive)
+                {
+                    _connectionThread.Join();
+                }
+
+                lock (_lockObject)
+                {
+                    RemoveAllConnectedTables();
+                }
 
                 _disposed = true;
             }

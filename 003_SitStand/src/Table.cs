@@ -462,12 +462,16 @@ namespace SitStand
             set
             {
                 // Negative or unchanged offsets are ignored. A new offset recomputes the height
-                // from the last actuator position and raises the event, without taking the lock.
-                if (value >= 0.0 && !value.Equals(_tableOffset))
+                // from the last actuator position and raises the event, under the lock that
+                // UpdateData takes.
+                lock (_lockObject)
                 {
-                    _tableOffset = value;
-                    _tableHeight = (_actuatorPosition + TableOffset);
-                    TableHeightChanged();
+                    if (value >= 0.0 && !value.Equals(_tableOffset))
+                    {
+                        _tableOffset = value;
+                        _tableHeight = (_actuatorPosition + TableOffset);
+                        TableHeightChanged();
+                    }
                 }
             }
         }
@@ -584,9 +588,9 @@ namespace SitStand
         }
 
         /// <summary>
-        /// Closes the device on both explicit disposal and finalization. A failure is logged as a
-        /// warning and swallowed, and the object is marked disposed either way, so later calls
-        /// throw ObjectDisposedException.
+        /// Leaves the settings' change event and closes the device on both explicit disposal and
+        /// finalization. A failure is logged as a warning and swallowed, and the object is marked
+        /// disposed either way, so later calls throw ObjectDisposedException.
         /// </summary>
         protected virtual void Dispose(bool disposing)
         {
@@ -596,6 +600,7 @@ namespace SitStand
                 {
                     // _disposed is set only after this call; setting it earlier would make
                     // CloseDevice throw ObjectDisposedException.
+                    _settingsManager.SettingsChangedEvent -= settingsUpdated;
                     this.CloseDevice();
                 }
                 catch (Exception e)

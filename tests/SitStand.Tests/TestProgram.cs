@@ -77,8 +77,8 @@ namespace SitStand.Tests
 
         public void Dispose()
         {
-            Worker.Dispose();
             Table.MoveStop();
+            Worker.Dispose();
             // The data loop ends after its current pass.
             Thread.Sleep(150);
         }
