@@ -89,7 +89,9 @@ namespace SitStand.ViewModels
             Update();
             _errorVisibility = Visibility.Collapsed;
             _errorTimeOutTimer = new Timer(5000);
-            _errorTimeOutTimer.Elapsed += HandleErrorTimeOut;
+            // The time-out elapses on a pool thread; it is handled on the thread that built this view model.
+            var dispatcher = Dispatcher.CurrentDispatcher;
+            _errorTimeOutTimer.Elapsed += (o, args) => dispatcher.BeginInvoke(new Action(() => HandleErrorTimeOut(o, args)));
 
             _dispatcherTimer = new DispatcherTimer();
             _dispatcherTimer.Tick += Timer_tick;
@@ -459,6 +461,14 @@ namespace SitStand.ViewModels
         {
             _dataManager.TodaysActivitiesChangedEvent -= _activitiesDel;
             _settingsManager.SettingsChangedEvent -= _settingsDelegate;
+            _dispatcherTimer.Stop();
+            _errorTimeOutTimer.Dispose();
+            _tableManager.TableConnected -= _connectedDel;
+            _tableManager.TableRemoved -= _removedDel;
+            foreach (ITable t in _tableManager.GetTables())
+            {
+                t.TableHeightChangedDelegate -= _tableHeightChangedDelegate;
+            }
         }
 
         public void HandleErrorTimeOut(object o, ElapsedEventArgs args)

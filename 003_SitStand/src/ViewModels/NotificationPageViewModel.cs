@@ -48,7 +48,9 @@ namespace SitStand.ViewModels
             _tableManager = tableManager;
             ErrorMessageVisibility = Visibility.Collapsed;
             _errorTimeOutTimer = new Timer(5000);
-            _errorTimeOutTimer.Elapsed += HandleErrorTimeOut;
+            // The time-out elapses on a pool thread; it is handled on the thread that built this view model.
+            var dispatcher = System.Windows.Threading.Dispatcher.CurrentDispatcher;
+            _errorTimeOutTimer.Elapsed += (o, args) => dispatcher.BeginInvoke(new Action(() => HandleErrorTimeOut(o, args)));
             _tableHeightChangedDelegate = TableHeightChanged;
             _tableErrorCodeChangedDelegate = TableErrorCodeChanged;
             _tableConnectedDel = TableConnectedHandler;
@@ -283,6 +285,7 @@ namespace SitStand.ViewModels
             OnPropertyChanged("ErrorText1");
             OnPropertyChanged("ErrorText2");
             OnPropertyChanged("ErrorMessageVisibility");
+            OnPropertyChanged("DetailMessageVisibility");
         }
 
         private void TableRemovedHandler(ITable t)
