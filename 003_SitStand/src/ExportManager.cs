@@ -68,7 +68,7 @@ namespace SitStand
                 var fileName = sfd.FileName;
                 
                 // Start writing to file
-                var writer = new StreamWriter(fileName, false);
+                using (var writer = new StreamWriter(fileName, false))
                 {
                     var headerData = new string[]
                     {
@@ -117,6 +117,7 @@ namespace SitStand
                     catch (Exception ex)
                     {
                         _logger.Warn(typeof(SettingsManager), "Exception while creating CSV export file", ex);
+                        return false;
                     }
                 }
             }

@@ -110,7 +110,7 @@ namespace SitStand.ViewModels
             }
             catch (Exception)
             {
-                throw new ArgumentNullException("exportManager");
+                throw;
             }
         }
 
