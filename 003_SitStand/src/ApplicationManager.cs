@@ -82,8 +82,8 @@ namespace SitStand
                 return _instance;
             }
         }
-        Icon _connectedIcon = new Icon("Tray_Icon_Connected.ico");
-        Icon _disconnectedIcon = new Icon("Tray_Icon_Disconnected.ico");
+        Icon _connectedIcon = new Icon(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Tray_Icon_Connected.ico"));
+        Icon _disconnectedIcon = new Icon(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Tray_Icon_Disconnected.ico"));
         
         ApplicationManager()
         {
