@@ -272,7 +272,7 @@ namespace SitStand
         {
             return activities.Where(a =>
             {
-                if ((a.StartTime > from && a.EndTime < to) || (a.StartTime < from && a.EndTime > from) || (a.StartTime < to && a.EndTime > to))
+                if ((a.StartTime >= from && a.EndTime <= to) || (a.StartTime < from && a.EndTime > from) || (a.StartTime < to && a.EndTime > to))
                 {
                     return true;
                 }
@@ -293,7 +293,7 @@ namespace SitStand
             {
                 List<Activity> activities1 = new List<Activity>();
 
-                using (SQLiteCommand cmd = new SQLiteCommand("SELECT * FROM Activity WHERE (StartTime > :from AND EndTime > :from) OR (StartTime < :from AND EndTime > :from)", conn))
+                using (SQLiteCommand cmd = new SQLiteCommand("SELECT * FROM Activity WHERE (StartTime >= :from AND EndTime > :from) OR (StartTime < :from AND EndTime > :from)", conn))
                 {
                     cmd.Parameters.Add(new SQLiteParameter(":from", from.Date));
 
@@ -345,8 +345,9 @@ namespace SitStand
 
         private Pair GetStandingSittingMinutes(List<Activity> activities, DateTime from, DateTime to)
         {
-            double standing = activities.Where(a => a.ActivityCategory == ActivityCategory.Standing).Select(x => x.EndTime.Subtract(x.StartTime).TotalMinutes).Sum();
-            double sitting = activities.Where(a => a.ActivityCategory == ActivityCategory.Sitting).Select(x => x.EndTime.Subtract(x.StartTime).TotalMinutes).Sum();
+            // Only the part of each activity inside the range counts.
+            double standing = activities.Where(a => a.ActivityCategory == ActivityCategory.Standing).Select(x => (x.EndTime > to ? to : x.EndTime).Subtract(x.StartTime < from ? from : x.StartTime).TotalMinutes).Sum();
+            double sitting = activities.Where(a => a.ActivityCategory == ActivityCategory.Sitting).Select(x => (x.EndTime > to ? to : x.EndTime).Subtract(x.StartTime < from ? from : x.StartTime).TotalMinutes).Sum();
 
             Pair minutes = new Pair(standing, sitting);
             return minutes;
