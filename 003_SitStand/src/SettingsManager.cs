@@ -483,17 +483,20 @@ namespace SitStand
 			{
 				try
 				{
-					if (File.Exists(_settingsFile))
-					{
-						File.Delete(_settingsFile);
-					}
-					using (var fs = new FileStream(_settingsFile, FileMode.OpenOrCreate))
+					// Written beside the settings first, so a failed write leaves the saved settings as they were.
+					var newSettingsFile = _settingsFile + ".new";
+					using (var fs = new FileStream(newSettingsFile, FileMode.Create))
 					{
 						var ser = new XmlSerializer(typeof (Settings));
 						ser.Serialize(fs, _settings);
 						fs.Close();
-						_isConfigured = true;
 					}
+					if (File.Exists(_settingsFile))
+					{
+						File.Delete(_settingsFile);
+					}
+					File.Move(newSettingsFile, _settingsFile);
+					_isConfigured = true;
 					OnSettingsChangedEvent();
 				}
 				catch (Exception e)
