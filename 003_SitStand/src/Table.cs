@@ -598,9 +598,9 @@ namespace SitStand
             {
                 try
                 {
+                    _settingsManager.SettingsChangedEvent -= settingsUpdated;
                     // _disposed is set only after this call; setting it earlier would make
                     // CloseDevice throw ObjectDisposedException.
-                    _settingsManager.SettingsChangedEvent -= settingsUpdated;
                     this.CloseDevice();
                 }
                 catch (Exception e)
