@@ -1,18 +1,16 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Runtime;
 using System.Runtime.CompilerServices;
 using System.Runtime.ConstrainedExecution;
 using System.Runtime.ExceptionServices;
 using System.Runtime.Serialization;
 using System.Runtime.InteropServices;
 using System.Security;
-using System.Security.Permissions;
 using System.Reflection;
 using System.Threading;
 
-[assembly: AssemblyVersionAttribute("1.0.*")]
+[assembly: AssemblyVersion("1.0.*")]
 
 namespace msclr
 {
@@ -29,9 +27,9 @@ namespace msclr
 
 		internal class marshal_context : IDisposable
 		{
-			protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+			protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
 			{
-				if (A_0)
+				if (disposing)
 				{
 					CleanUp();
 				}
@@ -43,19 +41,13 @@ namespace msclr
 
 			private void CleanUp()
 			{
-				IDisposable disposable;
-				LinkedList<object>.Enumerator enumerator = _clean_up_list.GetEnumerator();
-				if (enumerator.MoveNext())
+				foreach (object item in _clean_up_list)
 				{
-					do
+					IDisposable disposable = item as IDisposable;
+					if (disposable != null)
 					{
-						disposable = enumerator.Current as IDisposable;
-						if (disposable != null)
-						{
-							disposable.Dispose();
-						}
+						disposable.Dispose();
 					}
-					while (enumerator.MoveNext());
 				}
 			}
 
@@ -73,21 +65,14 @@ namespace msclr
 			private unsafe sbyte* _ptr;
 
 			[HandleProcessCorruptedStateExceptions]
-			protected virtual unsafe void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+			protected virtual unsafe void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
 			{
-				if (A_0)
-				{
-					Module1.sm((void*)_ptr);
-				}
-				else
-				{
-					FreePointer();
-				}
+				FreePointer();
 			}
 
 			private unsafe void FreePointer()
 			{
-				Module1.sm((void*)_ptr);
+				NativeMethods.Delete(_ptr);
 			}
 
 			public void Dispose()
@@ -106,16 +91,9 @@ namespace msclr
 			}
 
 			[HandleProcessCorruptedStateExceptions]
-			protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+			protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
 			{
-				if (A_0)
-				{
-					FreeString();
-				}
-				else
-				{
-					FreeString();
-				}
+				FreeString();
 			}
 
 			private void FreeString()
@@ -223,7 +201,7 @@ namespace BluetoothLib
 
 		public unsafe void CloseBLEHandle(IntPtr hBle)
 		{
-			Module1.CloseHandle(hBle.ToPointer());
+			NativeMethods.CloseHandle(hBle.ToPointer());
 		}
 
 		[return: MarshalAs(UnmanagedType.U1)]
@@ -231,21 +209,21 @@ namespace BluetoothLib
 		{
 			if (gattCharacteristic.IsWritable)
 			{
-				_BTH_LE_GATT_CHARACTERISTIC* characteristic = Module1.nt(gattCharacteristic);
+				_BTH_LE_GATT_CHARACTERISTIC* characteristic = NativeMethods.ToNative(gattCharacteristic);
 				void* handle = (void*)hBle.ToInt32();
 				byte[] data = value.Data;
 				int dataSize = data.Length;
-				_BTH_LE_GATT_CHARACTERISTIC_VALUE* nativeValue = (_BTH_LE_GATT_CHARACTERISTIC_VALUE*)Module1.malloc((uint)(dataSize + 8));
-				*(int*)nativeValue = dataSize;
-				byte* nativeData = (byte*)nativeValue + 4;
+				_BTH_LE_GATT_CHARACTERISTIC_VALUE* nativeValue = (_BTH_LE_GATT_CHARACTERISTIC_VALUE*)NativeMethods.malloc((uint)(dataSize + sizeof(_BTH_LE_GATT_CHARACTERISTIC_VALUE)));
+				nativeValue->DataSize = (uint)dataSize;
+				byte* nativeData = &nativeValue->Data;
 				for (int index = 0; index < data.Length; index++)
 				{
 					nativeData[index] = data[index];
 				}
 
-				int result = Module1.BluetoothGATTSetCharacteristicValue(handle, characteristic, nativeValue, 0ul, 0u);
-				Module1.free(nativeValue);
-				Module1.free(characteristic);
+				int result = NativeMethods.BluetoothGATTSetCharacteristicValue(handle, characteristic, nativeValue, 0ul, 0u);
+				NativeMethods.free(nativeValue);
+				NativeMethods.free(characteristic);
 				if (result >= 0)
 				{
 					return true;
@@ -260,7 +238,7 @@ namespace BluetoothLib
 			CallbackEntry entry = callback as CallbackEntry;
 			if (entry != null)
 			{
-				Module1.BluetoothGATTUnregisterEvent(entry.hEvent.ToPointer(), 0u);
+				NativeMethods.BluetoothGATTUnregisterEvent(entry.hEvent.ToPointer(), 0u);
 				entry.handle.Free();
 			}
 		}
@@ -290,24 +268,24 @@ namespace std
 	[StructLayout(LayoutKind.Sequential, Size = 24)]
 	[UnsafeValueType]
 	[NativeCppClass]
-	internal struct NativeSequence
+	internal struct basic_string
 	{
-		public static unsafe void Construct(NativeSequence* target, NativeSequence* source)
+		public static unsafe void Construct(basic_string* target, basic_string* source)
 		{
 			*(int*)((byte*)target + 16) = 0;
 			*(int*)((byte*)target + 20) = 0;
-			Module1.oe(target, false, 0u);
-			Module1.oc(target, source, 0u, uint.MaxValue);
+			NativeMethods.Tidy(target, false, 0u);
+			NativeMethods.Assign(target, source, 0u, uint.MaxValue);
 		}
 
-		public static unsafe void Destroy(NativeSequence* target)
+		public static unsafe void Destroy(basic_string* target)
 		{
-			Module1.oe(target, true, 0u);
+			NativeMethods.Tidy(target, true, 0u);
 		}
 	}
 }
 
-namespace b
+namespace CrtImplementationDetails
 {
 	internal class ModuleUninitializer : Stack
 	{
@@ -367,10 +345,10 @@ namespace b
 				}
 				finally
 				{
-					IDisposable autoMineEnum = enumerator as IDisposable;
-					if (autoMineEnum != null)
+					IDisposable disposable = enumerator as IDisposable;
+					if (disposable != null)
 					{
-						autoMineEnum.Dispose();
+						disposable.Dispose();
 					}
 				}
 			}
@@ -388,7 +366,7 @@ namespace b
 	}
 }
 
-namespace b
+namespace CrtImplementationDetails
 {
 	[Serializable]
 	internal class OpenMPWithMultipleAppdomainsException : Exception

@@ -1,6 +1,6 @@
 /*
  * The native half of BluetoothLib: Windows' Bluetooth LE GATT API (BluetoothApis.dll), SetupAPI and
- * kernel32, with the structs laid out as bthledef.h lays them. Module1 holds what
+ * kernel32, with the structs laid out as bthledef.h lays them. NativeMethods holds what
  * BluetoothLibInterop.cs calls; the rest of BluetoothWrapper is here.
  */
 using System;
@@ -69,7 +69,7 @@ internal struct _BTH_LE_GATT_CHARACTERISTIC_VALUE
 	public byte Data;
 }
 
-internal static unsafe class Module1
+internal static unsafe class NativeMethods
 {
 	internal const uint DIGCF_PRESENT = 0x2;
 	internal const uint DIGCF_DEVICEINTERFACE = 0x10;
@@ -181,7 +181,7 @@ internal static unsafe class Module1
 	/// <summary>
 	/// A native copy of a managed characteristic, malloc'ed; the caller frees it.
 	/// </summary>
-	public static _BTH_LE_GATT_CHARACTERISTIC* nt(GattCharacteristic c)
+	public static _BTH_LE_GATT_CHARACTERISTIC* ToNative(GattCharacteristic c)
 	{
 		var native = (_BTH_LE_GATT_CHARACTERISTIC*)malloc((uint)sizeof(_BTH_LE_GATT_CHARACTERISTIC));
 		*native = default(_BTH_LE_GATT_CHARACTERISTIC);
@@ -255,7 +255,7 @@ internal static unsafe class Module1
 	/// <summary>
 	/// Frees what a NativePointerOwner holds.
 	/// </summary>
-	public static void sm(void* pointer)
+	public static void Delete(void* pointer)
 	{
 		if (pointer != null)
 		{
@@ -263,19 +263,19 @@ internal static unsafe class Module1
 		}
 	}
 
-	// NativeSequence: a 16-byte inline buffer or a heap pointer at 0, the length at 16 and the
+	// basic_string: a 16-byte inline buffer or a heap pointer at 0, the length at 16 and the
 	// capacity at 20; a capacity of 16 or more means the characters are on the heap.
-	private static byte* Characters(std.NativeSequence* sequence)
+	private static byte* Characters(std.basic_string* sequence)
 	{
 		byte* p = (byte*)sequence;
 		return *(uint*)(p + 20) >= 16 ? *(byte**)p : p;
 	}
 
 	/// <summary>
-	/// Tidy: when built, releases a heap buffer (keeping the first newSize characters), then
+	/// When built, releases a heap buffer (keeping the first newSize characters), then
 	/// leaves the sequence inline with newSize characters.
 	/// </summary>
-	public static void oe(std.NativeSequence* sequence, bool built, uint newSize)
+	public static void Tidy(std.basic_string* sequence, bool built, uint newSize)
 	{
 		byte* p = (byte*)sequence;
 		if (built && *(uint*)(p + 20) >= 16)
@@ -290,16 +290,16 @@ internal static unsafe class Module1
 	}
 
 	/// <summary>
-	/// Assign: the target gets count characters of the source from position on.
+	/// The target gets count characters of the source from position on.
 	/// </summary>
-	public static void oc(std.NativeSequence* target, std.NativeSequence* source, uint position, uint count)
+	public static void Assign(std.basic_string* target, std.basic_string* source, uint position, uint count)
 	{
 		byte* t = (byte*)target;
 		uint length = Math.Min(count, *(uint*)((byte*)source + 16) - position);
 		if (length > *(uint*)(t + 20))
 		{
 			byte* heap = (byte*)malloc(length + 1);
-			oe(target, true, 0);
+			Tidy(target, true, 0);
 			*(byte**)t = heap;
 			*(uint*)(t + 20) = length;
 		}
@@ -325,7 +325,7 @@ namespace BluetoothLib
 		{
 			uint findRadioParams = sizeof(uint);
 			IntPtr radio;
-			IntPtr find = Module1.BluetoothFindFirstRadio(ref findRadioParams, out radio);
+			IntPtr find = NativeMethods.BluetoothFindFirstRadio(ref findRadioParams, out radio);
 			if (find == IntPtr.Zero)
 			{
 				return false;
@@ -333,9 +333,9 @@ namespace BluetoothLib
 
 			unsafe
 			{
-				Module1.CloseHandle(radio.ToPointer());
+				NativeMethods.CloseHandle(radio.ToPointer());
 			}
-			Module1.BluetoothFindRadioClose(find);
+			NativeMethods.BluetoothFindRadioClose(find);
 			return true;
 		}
 
@@ -368,7 +368,7 @@ namespace BluetoothLib
 					return false;
 				}
 
-				handle = Module1.CreateFile(path, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ_WRITE, IntPtr.Zero, OPEN_EXISTING, 0, IntPtr.Zero);
+				handle = NativeMethods.CreateFile(path, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ_WRITE, IntPtr.Zero, OPEN_EXISTING, 0, IntPtr.Zero);
 				if (handle == new IntPtr(-1))
 				{
 					handle = IntPtr.Zero;
@@ -382,7 +382,7 @@ namespace BluetoothLib
 		{
 			ushort actual;
 			count = 0;
-			Module1.BluetoothGATTGetServices(hBle, 0, null, out actual, 0);
+			NativeMethods.BluetoothGATTGetServices(hBle, 0, null, out actual, 0);
 			if (actual == 0)
 			{
 				return null;
@@ -391,7 +391,7 @@ namespace BluetoothLib
 			var buffer = new _BTH_LE_GATT_SERVICE[actual];
 			fixed (_BTH_LE_GATT_SERVICE* services = buffer)
 			{
-				if (Module1.BluetoothGATTGetServices(hBle, actual, services, out actual, 0) < 0)
+				if (NativeMethods.BluetoothGATTGetServices(hBle, actual, services, out actual, 0) < 0)
 				{
 					return null;
 				}
@@ -400,7 +400,7 @@ namespace BluetoothLib
 			var list = new List<GattService>();
 			for (int i = 0; i < actual; i++)
 			{
-				list.Add(new GattService { serviceUuid = Module1.FromNative(buffer[i].ServiceUuid), attributeHandle = buffer[i].AttributeHandle });
+				list.Add(new GattService { serviceUuid = NativeMethods.FromNative(buffer[i].ServiceUuid), attributeHandle = buffer[i].AttributeHandle });
 			}
 			count = (short)list.Count;
 			return list;
@@ -409,10 +409,10 @@ namespace BluetoothLib
 		public unsafe List<GattCharacteristic> GetGATTCharacteristics(IntPtr hBle, GattService service, out short count)
 		{
 			var list = new List<GattCharacteristic>();
-			var nativeService = new _BTH_LE_GATT_SERVICE { ServiceUuid = Module1.ToNative(service.serviceUuid), AttributeHandle = service.attributeHandle };
+			var nativeService = new _BTH_LE_GATT_SERVICE { ServiceUuid = NativeMethods.ToNative(service.serviceUuid), AttributeHandle = service.attributeHandle };
 			ushort actual;
 			count = 0;
-			Module1.BluetoothGATTGetCharacteristics(hBle, &nativeService, 0, null, out actual, 0);
+			NativeMethods.BluetoothGATTGetCharacteristics(hBle, &nativeService, 0, null, out actual, 0);
 			if (actual == 0)
 			{
 				return list;
@@ -421,14 +421,14 @@ namespace BluetoothLib
 			var buffer = new _BTH_LE_GATT_CHARACTERISTIC[actual];
 			fixed (_BTH_LE_GATT_CHARACTERISTIC* characteristics = buffer)
 			{
-				if (Module1.BluetoothGATTGetCharacteristics(hBle, &nativeService, actual, characteristics, out actual, 0) < 0)
+				if (NativeMethods.BluetoothGATTGetCharacteristics(hBle, &nativeService, actual, characteristics, out actual, 0) < 0)
 				{
 					return list;
 				}
 
 				for (int i = 0; i < actual; i++)
 				{
-					list.Add(Module1.FromNative(characteristics + i));
+					list.Add(NativeMethods.FromNative(characteristics + i));
 				}
 			}
 			count = (short)list.Count;
@@ -437,20 +437,20 @@ namespace BluetoothLib
 
 		public unsafe GattCharacteristicValue GetGATTCharacteristicValue(IntPtr hBle, GattCharacteristic gattCharacteristic)
 		{
-			_BTH_LE_GATT_CHARACTERISTIC* characteristic = Module1.nt(gattCharacteristic);
+			_BTH_LE_GATT_CHARACTERISTIC* characteristic = NativeMethods.ToNative(gattCharacteristic);
 			try
 			{
 				ushort required;
-				Module1.BluetoothGATTGetCharacteristicValue(hBle, characteristic, 0, null, out required, Module1.BLUETOOTH_GATT_FLAG_FORCE_READ_FROM_DEVICE);
+				NativeMethods.BluetoothGATTGetCharacteristicValue(hBle, characteristic, 0, null, out required, NativeMethods.BLUETOOTH_GATT_FLAG_FORCE_READ_FROM_DEVICE);
 				if (required == 0)
 				{
 					return null;
 				}
 
-				var value = (_BTH_LE_GATT_CHARACTERISTIC_VALUE*)Module1.malloc(required);
+				var value = (_BTH_LE_GATT_CHARACTERISTIC_VALUE*)NativeMethods.malloc(required);
 				try
 				{
-					if (Module1.BluetoothGATTGetCharacteristicValue(hBle, characteristic, required, value, out required, Module1.BLUETOOTH_GATT_FLAG_FORCE_READ_FROM_DEVICE) < 0)
+					if (NativeMethods.BluetoothGATTGetCharacteristicValue(hBle, characteristic, required, value, out required, NativeMethods.BLUETOOTH_GATT_FLAG_FORCE_READ_FROM_DEVICE) < 0)
 					{
 						return null;
 					}
@@ -458,57 +458,57 @@ namespace BluetoothLib
 				}
 				finally
 				{
-					Module1.free(value);
+					NativeMethods.free(value);
 				}
 			}
 			finally
 			{
-				Module1.free(characteristic);
+				NativeMethods.free(characteristic);
 			}
 		}
 
 		public unsafe object RegisterGATTCharacteristicValueChangedCallback(IntPtr hBle, GattCharacteristic gattCharacteristic, GattCharacteristicValueChanged callback)
 		{
-			_BTH_LE_GATT_CHARACTERISTIC* characteristic = Module1.nt(gattCharacteristic);
+			_BTH_LE_GATT_CHARACTERISTIC* characteristic = NativeMethods.ToNative(gattCharacteristic);
 
 			// Windows sends value-changed events only once the characteristic's Client Characteristic
 			// Configuration descriptor subscribes to notifications (or, failing those, indications).
 			ushort descriptorCount;
-			Module1.BluetoothGATTGetDescriptors(hBle, characteristic, 0, null, out descriptorCount, 0);
+			NativeMethods.BluetoothGATTGetDescriptors(hBle, characteristic, 0, null, out descriptorCount, 0);
 			var descriptors = new _BTH_LE_GATT_DESCRIPTOR[descriptorCount];
 			fixed (_BTH_LE_GATT_DESCRIPTOR* descriptor = descriptors)
 			{
-				if (descriptorCount > 0 && Module1.BluetoothGATTGetDescriptors(hBle, characteristic, descriptorCount, descriptor, out descriptorCount, 0) >= 0)
+				if (descriptorCount > 0 && NativeMethods.BluetoothGATTGetDescriptors(hBle, characteristic, descriptorCount, descriptor, out descriptorCount, 0) >= 0)
 				{
 					for (int i = 0; i < descriptorCount; i++)
 					{
-						if (descriptor[i].DescriptorType == Module1.ClientCharacteristicConfiguration)
+						if (descriptor[i].DescriptorType == NativeMethods.ClientCharacteristicConfiguration)
 						{
-							var subscription = new _BTH_LE_GATT_DESCRIPTOR_VALUE { DescriptorType = Module1.ClientCharacteristicConfiguration };
+							var subscription = new _BTH_LE_GATT_DESCRIPTOR_VALUE { DescriptorType = NativeMethods.ClientCharacteristicConfiguration };
 							subscription.IsSubscribeToNotification = (byte)(gattCharacteristic.IsNotifiable ? 1 : 0);
 							subscription.IsSubscribeToIndication = (byte)(!gattCharacteristic.IsNotifiable && gattCharacteristic.IsIndicatable ? 1 : 0);
-							Module1.BluetoothGATTSetDescriptorValue(hBle, descriptor + i, &subscription, 0);
+							NativeMethods.BluetoothGATTSetDescriptorValue(hBle, descriptor + i, &subscription, 0);
 						}
 					}
 				}
 			}
 
 			// BLUETOOTH_GATT_VALUE_CHANGED_EVENT_REGISTRATION: a USHORT count, then the characteristics from offset 4.
-			byte* registration = (byte*)Module1.malloc((uint)(4 + sizeof(_BTH_LE_GATT_CHARACTERISTIC)));
+			byte* registration = (byte*)NativeMethods.malloc((uint)(4 + sizeof(_BTH_LE_GATT_CHARACTERISTIC)));
 			*(ushort*)registration = 1;
 			*(_BTH_LE_GATT_CHARACTERISTIC*)(registration + 4) = *characteristic;
-			Module1.free(characteristic);
+			NativeMethods.free(characteristic);
 
-			Module1.GattEventCallback nativeCallback = (eventType, eventOut, context) =>
+			NativeMethods.GattEventCallback nativeCallback = (eventType, eventOut, context) =>
 			{
-				var changed = (Module1.BLUETOOTH_GATT_VALUE_CHANGED_EVENT*)eventOut;
+				var changed = (NativeMethods.BLUETOOTH_GATT_VALUE_CHANGED_EVENT*)eventOut;
 				var value = new GattCharacteristicValue { Data = changed->CharacteristicValue == null ? null : Copy(changed->CharacteristicValue) };
 				callback(changed->ChangedAttributeHandle, value);
 			};
 
 			IntPtr eventHandle;
-			int result = Module1.BluetoothGATTRegisterEvent(hBle, 0, registration, nativeCallback, IntPtr.Zero, out eventHandle, 0);
-			Module1.free(registration);
+			int result = NativeMethods.BluetoothGATTRegisterEvent(hBle, 0, registration, nativeCallback, IntPtr.Zero, out eventHandle, 0);
+			NativeMethods.free(registration);
 			if (result < 0)
 			{
 				return null;
@@ -524,11 +524,11 @@ namespace BluetoothLib
 			return data;
 		}
 
-		private static string FriendlyName(IntPtr set, Module1.SP_DEVINFO_DATA info)
+		private static string FriendlyName(IntPtr set, NativeMethods.SP_DEVINFO_DATA info)
 		{
 			uint type, required;
 			var buffer = new byte[512];
-			if (!Module1.SetupDiGetDeviceRegistryProperty(set, ref info, Module1.SPDRP_FRIENDLYNAME, out type, buffer, (uint)buffer.Length, out required))
+			if (!NativeMethods.SetupDiGetDeviceRegistryProperty(set, ref info, NativeMethods.SPDRP_FRIENDLYNAME, out type, buffer, (uint)buffer.Length, out required))
 			{
 				return string.Empty;
 			}
@@ -539,9 +539,9 @@ namespace BluetoothLib
 		/// Walks the present interfaces of a class, handing each one's device info and path to visit
 		/// until it returns true.
 		/// </summary>
-		private static void ForEachInterface(Guid interfaceClass, Func<IntPtr, Module1.SP_DEVINFO_DATA, string, bool> visit)
+		private static void ForEachInterface(Guid interfaceClass, Func<IntPtr, NativeMethods.SP_DEVINFO_DATA, string, bool> visit)
 		{
-			IntPtr set = Module1.SetupDiGetClassDevs(ref interfaceClass, null, IntPtr.Zero, Module1.DIGCF_PRESENT | Module1.DIGCF_DEVICEINTERFACE);
+			IntPtr set = NativeMethods.SetupDiGetClassDevs(ref interfaceClass, null, IntPtr.Zero, NativeMethods.DIGCF_PRESENT | NativeMethods.DIGCF_DEVICEINTERFACE);
 			if (set == IntPtr.Zero || set == new IntPtr(-1))
 			{
 				return;
@@ -549,20 +549,20 @@ namespace BluetoothLib
 
 			try
 			{
-				var interfaceData = new Module1.SP_DEVICE_INTERFACE_DATA();
+				var interfaceData = new NativeMethods.SP_DEVICE_INTERFACE_DATA();
 				interfaceData.cbSize = (uint)Marshal.SizeOf(interfaceData);
-				for (uint index = 0; Module1.SetupDiEnumDeviceInterfaces(set, IntPtr.Zero, ref interfaceClass, index, ref interfaceData); index++)
+				for (uint index = 0; NativeMethods.SetupDiEnumDeviceInterfaces(set, IntPtr.Zero, ref interfaceClass, index, ref interfaceData); index++)
 				{
-					var info = new Module1.SP_DEVINFO_DATA();
+					var info = new NativeMethods.SP_DEVINFO_DATA();
 					info.cbSize = (uint)Marshal.SizeOf(info);
 					uint required;
-					Module1.SetupDiGetDeviceInterfaceDetail(set, ref interfaceData, IntPtr.Zero, 0, out required, ref info);
+					NativeMethods.SetupDiGetDeviceInterfaceDetail(set, ref interfaceData, IntPtr.Zero, 0, out required, ref info);
 					IntPtr detail = Marshal.AllocHGlobal((int)required);
 					try
 					{
 						// SP_DEVICE_INTERFACE_DETAIL_DATA_W: cbSize, then the path from offset 4.
 						Marshal.WriteInt32(detail, IntPtr.Size == 8 ? 8 : 6);
-						if (Module1.SetupDiGetDeviceInterfaceDetail(set, ref interfaceData, detail, required, out required, ref info)
+						if (NativeMethods.SetupDiGetDeviceInterfaceDetail(set, ref interfaceData, detail, required, out required, ref info)
 							&& visit(set, info, Marshal.PtrToStringUni(detail + 4)))
 						{
 							return;
@@ -576,7 +576,7 @@ namespace BluetoothLib
 			}
 			finally
 			{
-				Module1.SetupDiDestroyDeviceInfoList(set);
+				NativeMethods.SetupDiDestroyDeviceInfoList(set);
 			}
 		}
 	}
