@@ -11,7 +11,7 @@ namespace SitStand
     /// </summary>
     public partial class ConnectionPage
     {
-        private readonly SettingsManager _settingsManager = null;
+        private readonly SettingsManager _settingsManager;
         private ConnectionPageViewModel _connectionPageViewModel;
 
         public ConnectionPage() : this(ApplicationManager.Instance.SettingsManager, ApplicationManager.Instance.ScheduleManager, ApplicationManager.Instance.TableManager)
@@ -54,7 +54,7 @@ namespace SitStand
 
             if (_settingsManager.HasAcceptedTerms)
             {
-                _settingsManager.BluetoothDevice = e.AddedItems[0] as DeviceDesc;
+                _settingsManager.BluetoothDevice = desc;
                 _settingsManager.Save();
             }
             else

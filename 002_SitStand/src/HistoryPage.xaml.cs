@@ -77,10 +77,10 @@ namespace SitStand
         public void ChangeFontSize()
         {
             var containerVisual = VisualTreeHelper.GetChild(DummyViewbox, 0) as ContainerVisual;
-            var scaleTransfor = containerVisual.Transform as ScaleTransform;
-            if (scaleTransfor != null)
+            var scaleTransform = containerVisual.Transform as ScaleTransform;
+            if (scaleTransform != null)
             {
-                var size = (scaleTransfor.ScaleX > 1) ? 30 : Math.Round(30 * scaleTransfor.ScaleX * 0.95);
+                var size = (scaleTransform.ScaleX > 1) ? 30 : Math.Round(30 * scaleTransform.ScaleX * 0.95);
                 MinValueTextBlock.FontSize = size;
                 CalValueTextBlock.FontSize = size;
                 StandsValueTextBlock.FontSize = size;

@@ -11,7 +11,6 @@ using SitStand.Properties;
 using SitStand.ViewModels;
 using Application = System.Windows.Application;
 using Page = System.Windows.Controls.Page;
-using SettingsManager = SitStand.SettingsManager;
 
 namespace SitStand
 {
@@ -59,7 +58,7 @@ namespace SitStand
                 SetCaloriesMode();
             }
 
-            _setupPageViewModel.PropertyChanged += (senderb, args) =>
+            _setupPageViewModel.PropertyChanged += (sender, args) =>
                                                    {
                                                        if (args.PropertyName == "TableConnected" && !_setupPageViewModel.TableConnected)
                                                        {
@@ -165,7 +164,7 @@ namespace SitStand
             VersionLabel.Content = "Ver: " + (string)Application.Current.Resources["VersionNumber"];
         }
 
-        private void SaveButton_OnClick(object sender, System.Windows.RoutedEventArgs e)
+        private void SaveButton_OnClick(object sender, RoutedEventArgs e)
         {
             ((SetupPageViewModel)DataContext).Save();
             ApplicationManager.Instance.HideSettings();
@@ -205,7 +204,7 @@ namespace SitStand
             shortLineCalories.Stroke = (System.Windows.Media.Brush)FindResource("BackgroundColor");
         }
 
-        private void MemoryButton1_OnClick(object sender, System.Windows.RoutedEventArgs e)
+        private void MemoryButton1_OnClick(object sender, RoutedEventArgs e)
         {
             MemoryButton1.Visibility = Visibility.Collapsed;
             MemoryButton1Container.Visibility = Visibility.Visible;
@@ -215,7 +214,7 @@ namespace SitStand
             MemoryButton3Container.Visibility = Visibility.Collapsed;
         }
 
-        private void MemoryButton2_OnClick(object sender, System.Windows.RoutedEventArgs e)
+        private void MemoryButton2_OnClick(object sender, RoutedEventArgs e)
         {
             MemoryButton1.Visibility = Visibility.Visible;
             MemoryButton1Container.Visibility = Visibility.Collapsed;
@@ -225,7 +224,7 @@ namespace SitStand
             MemoryButton3Container.Visibility = Visibility.Collapsed;
         }
 
-        private void MemoryButton3_OnClick(object sender, System.Windows.RoutedEventArgs e)
+        private void MemoryButton3_OnClick(object sender, RoutedEventArgs e)
         {
             MemoryButton1.Visibility = Visibility.Visible;
             MemoryButton1Container.Visibility = Visibility.Collapsed;
@@ -263,7 +262,7 @@ namespace SitStand
             }
         }
 
-        private void MemoryButton1Save_OnClick(object sender, System.Windows.RoutedEventArgs e)
+        private void MemoryButton1Save_OnClick(object sender, RoutedEventArgs e)
         {
             if (ApplicationManager.Instance.ApplicationWorker.GetTables().Any())
             {
@@ -273,7 +272,7 @@ namespace SitStand
             }
         }
 
-        private void MemoryButton2Save_OnClick(object sender, System.Windows.RoutedEventArgs e)
+        private void MemoryButton2Save_OnClick(object sender, RoutedEventArgs e)
         {
             if (ApplicationManager.Instance.ApplicationWorker.GetTables().Any())
             {
@@ -283,7 +282,7 @@ namespace SitStand
             }
         }
 
-        private void MemoryButton3Save_OnClick(object sender, System.Windows.RoutedEventArgs e)
+        private void MemoryButton3Save_OnClick(object sender, RoutedEventArgs e)
         {
             if (ApplicationManager.Instance.ApplicationWorker.GetTables().Any())
             {
@@ -293,17 +292,17 @@ namespace SitStand
             }
         }
 
-        private void InfoLink_OnClick(object sender, System.Windows.RoutedEventArgs e)
+        private void InfoLink_OnClick(object sender, RoutedEventArgs e)
         {
             Process.Start(new ProcessStartInfo((string)Application.Current.Resources["VideoUrl"]));
         }
 
-        private void InfoLabel_Click(object sender, System.Windows.RoutedEventArgs e)
+        private void InfoLabel_Click(object sender, RoutedEventArgs e)
         {
             Process.Start(new ProcessStartInfo((string)Application.Current.Resources["InfoUrl"]));
         }
 
-        private void ConnectionButton_OnClick(object sender, System.Windows.RoutedEventArgs e)
+        private void ConnectionButton_OnClick(object sender, RoutedEventArgs e)
         {
             ApplicationManager.Instance.ShowConnection();
         }

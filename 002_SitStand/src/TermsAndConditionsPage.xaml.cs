@@ -7,12 +7,12 @@ namespace SitStand
     /// </summary>
     public partial class TermsAndConditionsPage
     {
-        private readonly ISettingsManager settingsManager;
+        private readonly ISettingsManager _settingsManager;
 
-        public TermsAndConditionsPage(ISettingsManager _settingsManager)
+        public TermsAndConditionsPage(ISettingsManager settingsManager)
         {
             InitializeComponent();
-            settingsManager = _settingsManager;
+            _settingsManager = settingsManager;
         }
 
         private void CancelButton_OnClick(object sender, RoutedEventArgs e)
@@ -22,8 +22,8 @@ namespace SitStand
 
         private void IAgreeButton_OnClick(object sender, RoutedEventArgs e)
         {
-            settingsManager.HasAcceptedTerms = true;
-            settingsManager.Save();
+            _settingsManager.HasAcceptedTerms = true;
+            _settingsManager.Save();
             ApplicationManager.Instance.HideTermsAndCondition();
         }
     }

@@ -15,8 +15,7 @@ namespace SitStand.AlveLia
 
         public Window CreateMainWindow()
         {
-            var mainWindow = new MainWindow();
-            return mainWindow;
+            return new MainWindow();
         }
 
         public Window CreateSetupWindow()
@@ -33,8 +32,7 @@ namespace SitStand.AlveLia
 
         public Window CreateTermsAndConditionWindow(ISettingsManager settingsManager)
         {
-            var newWindow = new TermsAndConditionWindow {Frame = {Content = new TermsAndConditionsPage(settingsManager)}};
-            return newWindow;
+            return new TermsAndConditionWindow {Frame = {Content = new TermsAndConditionsPage(settingsManager)}};
         }
 
         public Window CreateHistoryWindow(IDataManager dataManager,ISettingsManager settingsManager)

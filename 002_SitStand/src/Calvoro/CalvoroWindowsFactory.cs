@@ -1,8 +1,5 @@
 using System;
 using System.Windows;
-using SitStand.Pages;
-using SitStand.Properties;
-using SitStand.ViewModels;
 
 namespace SitStand.Calvoro
 {
@@ -35,14 +32,12 @@ namespace SitStand.Calvoro
 
         public Window CreateTermsAndConditionWindow(ISettingsManager settingsManager)
         {
-            var newWindow = new TermsAndConditionWindow {Frame = {Content = new TermsAndConditionsPage(settingsManager)}};
-            return newWindow;
+            return new TermsAndConditionWindow {Frame = {Content = new TermsAndConditionsPage(settingsManager)}};
         }
 
         public Window CreateHistoryWindow(IDataManager dataManager, ISettingsManager settingsManager)
         {
-            var newWindow = new HistoryWindow {Frame = {Content = new HistoryPage(dataManager, settingsManager)}};
-            return newWindow;
+            return new HistoryWindow {Frame = {Content = new HistoryPage(dataManager, settingsManager)}};
         }
     }
 }

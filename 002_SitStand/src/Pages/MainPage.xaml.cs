@@ -24,7 +24,7 @@ namespace SitStand.Pages
         {
             DataContext = new MainPageViewModel(settingsManager, dataManager, scheduleManager, tableManager);
             InitializeComponent();
-            var isPressedPropertyDescriptor = DependencyPropertyDescriptor.FromProperty(System.Windows.Controls.Primitives.ButtonBase.IsPressedProperty, typeof(Button));
+            var isPressedPropertyDescriptor = DependencyPropertyDescriptor.FromProperty(ButtonBase.IsPressedProperty, typeof(Button));
             isPressedPropertyDescriptor.AddValueChanged(UpButton, ButtonPropertyChanged);
             isPressedPropertyDescriptor.AddValueChanged(DownButton, ButtonPropertyChanged);
             isPressedPropertyDescriptor.AddValueChanged(MemoryButton1, ButtonPropertyChanged);

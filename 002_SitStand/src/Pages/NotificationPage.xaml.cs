@@ -30,17 +30,17 @@ namespace SitStand.Pages
             DataContext = viewModel;
 
             InitializeComponent();
-            var isPressedPropertyDescriptor = DependencyPropertyDescriptor.FromProperty(System.Windows.Controls.Primitives.ButtonBase.IsPressedProperty, typeof(System.Windows.Controls.Button));
+            var isPressedPropertyDescriptor = DependencyPropertyDescriptor.FromProperty(ButtonBase.IsPressedProperty, typeof(System.Windows.Controls.Button));
             isPressedPropertyDescriptor.AddValueChanged(UpButton, ButtonPropertyChanged);
             isPressedPropertyDescriptor.AddValueChanged(DownButton, ButtonPropertyChanged);
             isPressedPropertyDescriptor.AddValueChanged(SitMemoryButton, ButtonPropertyChanged);
             isPressedPropertyDescriptor.AddValueChanged(StandMemoryButton, ButtonPropertyChanged);
             _dispatcherTimer = new DispatcherTimer();
-            _dispatcherTimer.Tick += NewDispacher_Tick;
+            _dispatcherTimer.Tick += DispatcherTimer_Tick;
             _dispatcherTimer.Interval = new TimeSpan(0, 0, (int)_settingsManager.NotificationVisibleSeconds);
             _dispatcherTimer.Start();
         }
-        private void NewDispacher_Tick(object sender, EventArgs e)
+        private void DispatcherTimer_Tick(object sender, EventArgs e)
         {
             ApplicationManager.Instance.HideNotificationWindow();
             _dispatcherTimer.Stop();
