@@ -5,7 +5,6 @@ using System.Windows.Forms;
 using System.Windows.Threading;
 using BluetoothLib;
 using SitStand.Properties;
-using SitStand;
 using SitStand.Windows;
 using System.Threading;
 using SitStand.ViewModels;
@@ -29,7 +28,7 @@ namespace SitStand
         private static ApplicationManager _instance;
         private IWindowsFactory _windowsFactory;
 
-        private readonly NotifyIcon _ni;
+        private readonly NotifyIcon _notifyIcon;
 
         private Window _mainWindow;
         private Window _settingsWindow;
@@ -96,11 +95,11 @@ namespace SitStand
             }
             try
             {
-                _ni = new NotifyIcon();
-                _ni.Icon = _disconnectedIcon;
-                _ni.Visible = true;
-                _ni.Click += (object sender, EventArgs args) => { ShowMain(); };
-                _ni.ContextMenu = new ContextMenu(new[] {
+                _notifyIcon = new NotifyIcon();
+                _notifyIcon.Icon = _disconnectedIcon;
+                _notifyIcon.Visible = true;
+                _notifyIcon.Click += (object sender, EventArgs args) => { ShowMain(); };
+                _notifyIcon.ContextMenu = new ContextMenu(new[] {
                     new MenuItem(Resource.ContextMenuOpen, (object sender, EventArgs args) => { OpenMain(); }),
                     new MenuItem(Resource.ContextMenuHistory, (object sender, EventArgs args) => { ShowHistory(); }),
                     new MenuItem(Resource.ContextMenuSettings, (object sender, EventArgs args) => { ShowSettings(); }),
@@ -129,8 +128,8 @@ namespace SitStand
                 _applicationWorker.Run();
 
                 // Update icon when connection changes
-                TableManager.TableConnected += (ITable t) => { _ni.Icon = _connectedIcon; };
-                TableManager.TableRemoved += (ITable t) => { _ni.Icon = _disconnectedIcon; };
+                TableManager.TableConnected += (ITable t) => { _notifyIcon.Icon = _connectedIcon; };
+                TableManager.TableRemoved += (ITable t) => { _notifyIcon.Icon = _disconnectedIcon; };
 
                 AppDomain.CurrentDomain.UnhandledException += new UnhandledExceptionEventHandler(CurrentDomain_UnhandledException);
             }
@@ -318,11 +317,11 @@ namespace SitStand
                         _connectionWindow.Owner = _settingsWindow;
                         _connectionWindow.UpdateLayout();
 
-                        var ConnectionView = ConnectionPageViewModel.getInstance();
-                        if (ConnectionView != null)
+                        var connectionView = ConnectionPageViewModel.getInstance();
+                        if (connectionView != null)
                         {
-                            ConnectionView.Init();
-                            ConnectionView.UpdateUI();
+                            connectionView.Init();
+                            connectionView.UpdateUI();
                         }
 
                         _connectionWindow.ShowInTaskbar = false;
@@ -444,9 +443,9 @@ namespace SitStand
 
         public void Shutdown()
         {
-            if (_ni != null)
+            if (_notifyIcon != null)
             {
-                _ni.Visible = false;
+                _notifyIcon.Visible = false;
             }
             if (_applicationWorker != null)
             {

@@ -130,7 +130,7 @@ namespace SitStand
                 throw new ArgumentException("dataUpdateInterval should be > 0");
 
             //We want to stop communicating with the T-desk when the OS suspends.
-            Microsoft.Win32.SystemEvents.PowerModeChanged += SystemEvents_PowerModeChanged;
+            SystemEvents.PowerModeChanged += SystemEvents_PowerModeChanged;
 
             if (Environment.OSVersion.Version.Major > 6 || (Environment.OSVersion.Version.Major >= 6 && Environment.OSVersion.Version.Minor >= 2)) //>= Windows 8
             {
@@ -479,12 +479,12 @@ namespace SitStand
             {
                 // Only the single device stored in the settings is considered; no Bluetooth search
                 // happens here.
-                DeviceDesc devices = _settingsManager.BluetoothDevice;
-                if (devices != null)
+                DeviceDesc device = _settingsManager.BluetoothDevice;
+                if (device != null)
                 {
-                    if (!_tables.Select(t => t.Device).Contains(devices.deviceId))
+                    if (!_tables.Select(t => t.Device).Contains(device.deviceId))
                     {
-                        Table table = new Table(_bleConnection, devices.deviceId, _logger, _settingsManager);
+                        Table table = new Table(_bleConnection, device.deviceId, _logger, _settingsManager);
 
                         bool tableOpened = false;
                         try
@@ -527,7 +527,7 @@ namespace SitStand
                         // path above runs again.
                         foreach (var t in _tables)
                         {
-                            if (t.Device == devices.deviceId)
+                            if (t.Device == device.deviceId)
                             {
                                 uint status = t.Connection2Lin.ReadStatus(false);
                                 if (status == 0) //One the table has been turned off and on again, we need to remove the table and connecte new.
@@ -624,7 +624,7 @@ namespace SitStand
         /// Changed only by UpdateDataModel under _lockObject, and kept across passes so each pass
         /// compares against the previous one.
         /// </summary>
-        private ApplicationWorker.StateMachineEnum _internalState = StateMachineEnum.IdleOrDisconnected;
+        private StateMachineEnum _internalState = StateMachineEnum.IdleOrDisconnected;
 
         /// <summary>
         /// The method performs analysis on the activites and add new when applicable.
@@ -791,7 +791,7 @@ namespace SitStand
                 // which may include the two-second Bluetooth wait. The data thread is not waited
                 // for. The connected tables are then disposed and reported removed.
                 _running = false;
-                Microsoft.Win32.SystemEvents.PowerModeChanged -= SystemEvents_PowerModeChanged;
+                SystemEvents.PowerModeChanged -= SystemEvents_PowerModeChanged;
                 if (_connectionThread.IsAlive)
                 {
                     _connectionThread.Join();

@@ -289,9 +289,9 @@ namespace SitStand
                 throw new ArgumentException("to should be after from");
             }
 
-            var activities = Execute(conn =>
+            return Execute(conn =>
             {
-                List<Activity> activities1 = new List<Activity>();
+                List<Activity> activities = new List<Activity>();
 
                 using (SQLiteCommand cmd = new SQLiteCommand("SELECT * FROM Activity WHERE (StartTime >= :from AND EndTime > :from) OR (StartTime < :from AND EndTime > :from)", conn))
                 {
@@ -301,7 +301,7 @@ namespace SitStand
                     {
                         while (reader.Read())
                         {
-                            activities1.Add(new Activity(
+                            activities.Add(new Activity(
                                 reader.GetInt32(0),
                                 (ActivityCategory)reader.GetInt32(1),
                                 reader.GetDateTime(2),
@@ -312,10 +312,8 @@ namespace SitStand
                     }
                 }
 
-                return FilterActivities(activities1, from, to);
+                return FilterActivities(activities, from, to);
             });
-
-            return activities;
         }
 
         public double GetCalorieConsumption(DateTime from, DateTime to)
@@ -349,8 +347,7 @@ namespace SitStand
             double standing = activities.Where(a => a.ActivityCategory == ActivityCategory.Standing).Select(x => (x.EndTime > to ? to : x.EndTime).Subtract(x.StartTime < from ? from : x.StartTime).TotalMinutes).Sum();
             double sitting = activities.Where(a => a.ActivityCategory == ActivityCategory.Sitting).Select(x => (x.EndTime > to ? to : x.EndTime).Subtract(x.StartTime < from ? from : x.StartTime).TotalMinutes).Sum();
 
-            Pair minutes = new Pair(standing, sitting);
-            return minutes;
+            return new Pair(standing, sitting);
         }
 
         public int GetStandingSessionCount(DateTime from, DateTime to)

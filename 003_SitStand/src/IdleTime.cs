@@ -46,8 +46,7 @@ namespace SitStand
                 // Both tick counts are widened to long so the subtraction can go negative instead
                 // of wrapping as uint. For example, dwTime 1,000,000 and a tick count of 1,005,000
                 // give -5000 ms, so the input was five seconds ago.
-                var lastInputTime = DateTime.Now.AddMilliseconds((long)lastInputInfo.dwTime - systemMs);
-                return lastInputTime;
+                return DateTime.Now.AddMilliseconds(lastInputInfo.dwTime - systemMs);
             }
 
             // Null tells the caller that no last-input time could be read.

@@ -32,8 +32,8 @@ namespace SitStand
         /// _buttonPressed is the request waiting to be acted on; _lastButtonPressed is the movement
         /// PulseCommand last sent, or NONE after a stop.
         /// </summary>
-        private TableController.buttons _buttonPressed = buttons.NONE;
-        private TableController.buttons _lastButtonPressed = buttons.NONE;
+        private buttons _buttonPressed = buttons.NONE;
+        private buttons _lastButtonPressed = buttons.NONE;
         /// <summary>
         /// Shared by the request methods and PulseCommand so a request cannot change while a pulse
         /// is deciding what to send.

@@ -150,11 +150,10 @@ namespace SitStand
             // Packs two little-endian 16-bit words into one value, with bytes 2-3 in the upper
             // half and bytes 4-5 in the lower half. If bytes 2 to 5 are 0x34, 0x12, 0x78 and 0x56,
             // the result is 0x12345678.
-            var byte234 = (status[3] << 8) + status[2];
-            var byte56 = (status[5] << 8) | status[4];
-            // Shifting by DIGCF_DEVICEINTERFACE moves the first word up 16 bits, and the shift
-            // binds tighter than the OR.
-            var result = byte234 << DIGCF_DEVICEINTERFACE | byte56;
+            var highWord = (status[3] << 8) + status[2];
+            var lowWord = (status[5] << 8) | status[4];
+            // The shift binds tighter than the OR.
+            var result = highWord << 16 | lowWord;
 
             return (uint) result;
         }

@@ -13,7 +13,7 @@ namespace SitStand.ViewModels
         private readonly ISettingsManager _settingsManager;
         private HistoryMode _historyMode;
         private readonly ExportManager _exportManager;
-        private readonly TodaysActivitiesChangedDelegate _del;
+        private readonly TodaysActivitiesChangedDelegate _activitiesDel;
         private DateTime _from;
         private DateTime _to;
 
@@ -25,9 +25,9 @@ namespace SitStand.ViewModels
             _settingsManager = settingsManager;
             _exportManager = new ExportManager(dataManager, settingsManager);
 
-            _del = Update;
+            _activitiesDel = Update;
 
-            _dataManager.TodaysActivitiesChangedEvent += _del;
+            _dataManager.TodaysActivitiesChangedEvent += _activitiesDel;
 
             HistoryMode = _settingsManager.HistoryMode;
         }
@@ -104,14 +104,7 @@ namespace SitStand.ViewModels
 
         public void ExportToCSV(string exportFileName)
         {
-            try
-            {
-                _exportManager.ExportHistoryToCsv(exportFileName);
-            }
-            catch (Exception)
-            {
-                throw;
-            }
+            _exportManager.ExportHistoryToCsv(exportFileName);
         }
 
         public string HistoryPeriodText { get; private set; }
@@ -128,7 +121,7 @@ namespace SitStand.ViewModels
 
         public void Dispose()
         {
-            _dataManager.TodaysActivitiesChangedEvent -= _del;
+            _dataManager.TodaysActivitiesChangedEvent -= _activitiesDel;
         }
 
         public event PropertyChangedEventHandler PropertyChanged;
